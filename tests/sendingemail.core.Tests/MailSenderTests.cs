@@ -72,7 +72,7 @@ namespace sendingemail.core.Tests
             Assert.Equal(new[] { "one@example.com", "two@example.com", "cc@example.com", "bcc@example.com" },
                 message.ToAddresses.Concat(message.CcAddresses).Concat(message.BccAddresses).Select(a => a.ToString()));
             Assert.Equal("Report", message.Headers["Subject"]);
-            Assert.Contains("text/html", message.MessageParts[0].HeaderData);
+            Assert.Contains("Content-Type: text/html", message.Data);
             Assert.Contains("<b>Hello</b>", message.MessageParts[0].BodyData);
         }
 
