@@ -175,7 +175,7 @@ namespace sendingemail.core
     {
         public override bool Send()
         {
-            MailMessage oMail = new MailMessage();
+            using MailMessage oMail = new MailMessage();
             oMail.From = new MailAddress(mail_info.smtp_sender);
             oMail.Body = mail_info.smtp_body;
             oMail.Subject = mail_info.smtp_subject;
@@ -192,7 +192,7 @@ namespace sendingemail.core
             oMail.IsBodyHtml = true;
 
             // Auth-off sends keep the client's default credential and delivery settings.
-            SmtpClient oSend = new SmtpClient(mail_info.smtp_server);
+            using SmtpClient oSend = new SmtpClient(mail_info.smtp_server);
             
             if (!string.IsNullOrEmpty(mail_info.smtp_port))
             oSend.Port = Convert.ToInt32(mail_info.smtp_port);
