@@ -128,7 +128,7 @@ namespace sendingemail.core
                 oServer.AuthMethods = (AuthenticationMethods)2047;
             }
 
-            oServer.SslMode = (SslStartupMode)3;
+            oServer.SslMode = SslStartupMode.UseStartTlsIfSupported;
 
             smtp.SmtpServers.Add(oServer);
 
